@@ -133,11 +133,6 @@ namespace UnityEngine
             }).Select(c => new RaycastHit2D { collider = c }).ToArray();
         }
 
-        internal static void Reset()
-        {
-            _touching.Clear();
-        }
-
         private static List<Collider2D> Colliders()
         {
             return Engine.Components().OfType<Collider2D>().Where(c => c.GetComponent<Rigidbody2D>()?.simulated ?? true).ToList();

@@ -59,7 +59,6 @@ namespace Spine
         internal float _duration;
 
         public string Name { get; internal set; }
-        public bool Loop { get; internal set; }
         public float TrackTime { get; internal set; }
         public bool IsComplete => TrackTime >= _duration;
     }
@@ -88,7 +87,7 @@ namespace Spine
             {
                 throw new ArgumentException("Animation not found: " + animationName);
             }
-            var entry = new TrackEntry { Name = animationName, Loop = loop, _duration = duration };
+            var entry = new TrackEntry { Name = animationName, _duration = duration };
             if (!_tracks.ContainsKey(trackIndex))
             {
                 _tracks[trackIndex] = new List<TrackEntry>();

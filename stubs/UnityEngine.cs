@@ -605,7 +605,6 @@ namespace UnityEngine
             Input.NextFrame();
             Input.NextFrame();
             SceneManagement.SceneManager.Reset();
-            Physics2D.Reset();
             _frame = 0;
             Time.time = 0;
         }
@@ -705,9 +704,12 @@ namespace UnityEngine
                     continue;
                 }
                 var wait = coroutine.Routine.Current;
-                var ready = wait is WaitForFixedUpdate || wait is CustomYieldInstruction
-                    ? fixedStep == wait is WaitForFixedUpdate && coroutine.Stamp < stamp && !(wait is CustomYieldInstruction custom && custom.keepWaiting)
-                    : !fixedStep && coroutine.Frame < _frame && Time.time >= coroutine.ResumeAt;
+                var ready = wait switch
+                {
+                    WaitForFixedUpdate _ => fixedStep && coroutine.Stamp < stamp,
+                    CustomYieldInstruction custom => !fixedStep && coroutine.Stamp < stamp && !custom.keepWaiting,
+                    _ => !fixedStep && coroutine.Frame < _frame && Time.time >= coroutine.ResumeAt
+                };
                 if (ready)
                 {
                     Step(coroutine);
