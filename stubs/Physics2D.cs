@@ -107,16 +107,17 @@ namespace UnityEngine
 
         public static void IgnoreLayerCollision(int layer1, int layer2, bool ignore = true)
         {
-            var pair = (Math.Min(layer1, layer2), Math.Max(layer1, layer2));
             if (ignore)
             {
-                _ignored.Add(pair);
+                _ignored.Add(LayerPair(layer1, layer2));
             }
             else
             {
-                _ignored.Remove(pair);
+                _ignored.Remove(LayerPair(layer1, layer2));
             }
         }
+
+        private static (int, int) LayerPair(int layer1, int layer2) => (Math.Min(layer1, layer2), Math.Max(layer1, layer2));
 
         /// <summary>Only the overlap test that a zero direction asks for is stood in for.</summary>
         public static RaycastHit2D[] CircleCastAll(Vector2 origin, float radius, Vector2 direction)
@@ -161,7 +162,7 @@ namespace UnityEngine
                 var grounded = false;
                 foreach (var mine in colliders.Where(c => c.gameObject == body.gameObject))
                 {
-                    foreach (var other in colliders.Where(c => c.gameObject != body.gameObject && !_ignored.Contains((Math.Min(body.gameObject.layer, c.gameObject.layer), Math.Max(body.gameObject.layer, c.gameObject.layer)))))
+                    foreach (var other in colliders.Where(c => c.gameObject != body.gameObject && !_ignored.Contains(LayerPair(body.gameObject.layer, c.gameObject.layer))))
                     {
                         var a = mine.bounds;
                         var b = other.bounds;
