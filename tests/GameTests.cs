@@ -198,15 +198,28 @@ public class GameTests
     [Fact]
     public void ActionChopsATreeBreaksARockOrSwingsAtNothing()
     {
+        void Swing(Resource target, string animation, string sound)
+        {
+            if (target != null)
+            {
+                PlaceBeside(target);
+            }
+            else
+            {
+                Player.transform.position = new Vector3(1.5f, 0.5f, 0);
+            }
+            Player.GetComponent<AudioSource>().Played.Clear();
+            Run(1, "action");
+            Run(1);
+            Assert.Equal(animation, Animation(Player));
+            Run(40);
+            Assert.Same(target, Held);
+            Assert.Equal(new[] { sound, sound }, Sounds(Player));
+        }
+
         Level();
         var tree = Loose.First(r => r.name == "tree");
-        PlaceBeside(tree);
-        Run(1, "action");
-        Run(1);
-        Assert.Equal("useAxe", Animation(Player));
-        Run(40);
-        Assert.Same(tree, Held);
-        Assert.Equal(new[] { "chop", "chop" }, Sounds(Player));
+        Swing(tree, "useAxe", "chop");
         // The tree follows the arm and flips with the player.
         var anchor = Scenes.Get<Transform>(Player, "_pickupAnchor");
         Assert.Same(anchor, tree.transform.parent);
@@ -216,27 +229,12 @@ public class GameTests
         Run(1, "action");
         Run(1);
 
-        var rock = Loose.First(r => r.name == "rock");
-        PlaceBeside(rock);
-        Player.GetComponent<AudioSource>().Played.Clear();
-        Run(1, "action");
-        Run(1);
-        Assert.Equal("usePickaxe", Animation(Player));
-        Run(40);
-        Assert.Same(rock, Held);
-        Assert.Equal(new[] { "rock", "rock" }, Sounds(Player));
+        Swing(Loose.First(r => r.name == "rock"), "usePickaxe", "rock");
         Run(15);
         Run(1, "action");
         Run(1);
 
-        Player.transform.position = new Vector3(1.5f, 0.5f, 0);
-        Player.GetComponent<AudioSource>().Played.Clear();
-        Run(1, "action");
-        Run(1);
-        Assert.Equal("useAxe", Animation(Player));
-        Run(40);
-        Assert.Null(Held);
-        Assert.Equal(new[] { "chop", "chop" }, Sounds(Player));
+        Swing(null, "useAxe", "chop");
     }
 
     [Fact]
