@@ -196,6 +196,30 @@ public class GameTests
     }
 
     [Fact]
+    public void ASwingReversalOrReleaseStopsAWalkAndASkidOrJumpKeepsTheRunsSpeed()
+    {
+        Level();
+        Run(30, "right");
+        Run(2, "right", "action");
+        Assert.Equal(0f, Body.velocity.x);
+        Run(40);
+        Run(30, "right");
+        Run(1, "left");
+        Assert.True(Body.velocity.x < 0);
+        Run(60, "left");
+        Run(3);
+        Assert.Equal(0f, Body.velocity.x);
+        // Skidding, the run's direction again resumes the run at the skid's speed, and a jump keeps it.
+        Run(120, "right");
+        Run(5, "left");
+        Run(1, "right");
+        Assert.True(Body.velocity.x > 3.3f);
+        Run(15, "right", "up");
+        Assert.True(Body.position.y > 0.6f);
+        Assert.True(Body.velocity.x > 3.3f);
+    }
+
+    [Fact]
     public void ActionChopsATreeBreaksARockOrSwingsAtNothing()
     {
         void Swing(Resource target, string animation, string sound)
@@ -223,9 +247,12 @@ public class GameTests
         // The tree follows the arm and flips with the player.
         var anchor = Scenes.Get<Transform>(Player, "_pickupAnchor");
         Assert.Same(anchor, tree.transform.parent);
+        Assert.Same(tree._backupSprite, tree.GetComponent<SpriteRenderer>().sprite);
         Assert.Equal(0.8f, tree.transform.position.x - Player.transform.position.x, 3);
+        var rise = tree.transform.position.y - Player.transform.position.y;
         Run(20, "left");
         Assert.Equal(-0.8f, tree.transform.position.x - Player.transform.position.x, 3);
+        Assert.Equal(rise, tree.transform.position.y - Player.transform.position.y, 3);
         Run(1, "action");
         Run(1);
 
@@ -241,21 +268,21 @@ public class GameTests
     public void ActionWhileHoldingLaunchesThePieceAfterTheDelay()
     {
         Level();
-        var tree = Collect("tree");
+        var rock = Collect("rock");
         Run(1, "action");
-        Assert.Same(tree, Held);
-        Run(30, "right");
-        Run(1, "right", "action");
-        Run(1, "right");
+        Assert.Same(rock, Held);
+        Run(30, "left");
+        Run(1, "left", "action");
+        Run(1, "left");
         Assert.Null(Held);
-        Assert.Null(tree.transform.parent);
-        Assert.Equal(11, tree.gameObject.layer);
-        var body = tree.GetComponent<Rigidbody2D>();
+        Assert.Null(rock.transform.parent);
+        Assert.Equal(11, rock.gameObject.layer);
+        var body = rock.GetComponent<Rigidbody2D>();
         Assert.Equal(RigidbodyType2D.Dynamic, body.bodyType);
-        // The launch vector and the player's velocity, as a force over one step.
-        Assert.Equal((3 + 1.5f) * Time.fixedDeltaTime, body.velocity.x, 4);
+        // The launch vector, mirrored facing left, and the player's velocity, as a force over one step.
+        Assert.Equal(-(3 + 1.5f) * Time.fixedDeltaTime, body.velocity.x, 4);
         Run(60);
-        Assert.Equal(0f, tree.GetComponent<Collider2D>().bounds.min.y, 2);
+        Assert.Equal(0f, rock.GetComponent<Collider2D>().bounds.min.y, 2);
     }
 
     [Fact]
@@ -264,7 +291,9 @@ public class GameTests
         Level();
         var rock = Loose.First(r => r.name == "rock");
         Player.transform.position = rock.transform.position + new Vector3(-1.5f, 0.5f, 0);
+        var walk = _log.ToString().Length;
         Run(60, "right");
+        Assert.Contains("Stopped", _log.ToString().Substring(walk));
         Assert.InRange(Player.transform.position.x, rock.transform.position.x - 0.6f, rock.transform.position.x - 0.45f);
         Assert.Equal(RigidbodyConstraints2D.FreezeRotation, Body.constraints);
         Assert.DoesNotContain("ouch", Sounds(Player));
@@ -278,8 +307,14 @@ public class GameTests
         Assert.Null(tree.transform.parent);
         Assert.Equal(RigidbodyConstraints2D.None, Body.constraints);
         Assert.NotEqual(0f, Body.angularVelocity);
-        Scenes.Hold();
+        // Hit below its centre, the player bounces back, and at least 2 up from a barrier.
+        Assert.True(Body.velocity.x > 1);
+        Assert.Equal(2f, Body.velocity.y, 3);
+        // Up held while tumbling jumps nobody: landings give no control back.
+        var tumble = _log.ToString().Length;
+        Scenes.Hold("up");
         RunUntil(() => Body.constraints == RigidbodyConstraints2D.FreezeRotation && Body.rotation == 0 && Animation(Player) == "idle");
+        Assert.DoesNotContain("Jumping", _log.ToString().Substring(tumble));
         Run(20, "left");
         Assert.True(Body.velocity.x < 0);
     }
@@ -344,11 +379,14 @@ public class GameTests
         Assert.Equal(0f, blueprint.GetComponent<AudioSource>().volume);
         Assert.Equal(0f, blueprint._snores.volume);
         Assert.Equal(blueprint.transform.position.x, Camera.main.transform.position.x, 0);
+        Assert.False(blueprint._timer.activeSelf);
+        Assert.DoesNotContain(blueprint.BlueprintResources, p => p.gameObject.activeSelf);
         Assert.True(blueprint._youWin.activeSelf);
         Assert.False(blueprint._youLose.activeSelf);
         Assert.Equal(0f, blueprint._house.transform.rotation.eulerAngles.z);
         RunUntil(() => Animation(blueprint) == "wake up");
         RunUntil(() => Animation(blueprint) == "flying");
+        Assert.Same(blueprint._skyAnchor, Camera.main.GetComponent<CameraController>()._target);
         RunUntil(() => blueprint.transform.position.Equals(blueprint._flyAnchor2.position));
         Run(1, "action");
         Assert.Equal(2, SceneManager.GetActiveScene().buildIndex);
@@ -386,6 +424,7 @@ public class GameTests
         Player.transform.position = new Vector3(-30, 0.5f, 0);
         Run(30);
         Assert.Equal(Player.transform.position.x, camera.transform.position.x, 2);
+        Assert.Equal(Player.transform.position.y, camera.transform.position.y, 2);
         Assert.Equal(1f, camera.orthographicSize, 2);
         Run(175, "left");
         Assert.True(camera.transform.position.x < Player.transform.position.x - 0.1f);
@@ -394,6 +433,8 @@ public class GameTests
         Player.transform.position = new Vector3(5, 0.5f, 0);
         Run(30);
         Assert.Equal(3f, camera.orthographicSize, 1);
+        // The camera takes half the zoom above the minimum and the other scaler the rest.
+        Assert.Equal(3f, camera.transform.localScale.x * controller._otherScaler.localScale.x, 1);
 
         controller._target = Blueprint._skyAnchor;
         Run(1);
