@@ -105,16 +105,9 @@ namespace UnityEngine
         private static readonly HashSet<(int, int)> _ignored = new HashSet<(int, int)>();
         private static HashSet<(Collider2D, Collider2D)> _touching = new HashSet<(Collider2D, Collider2D)>();
 
-        public static void IgnoreLayerCollision(int layer1, int layer2, bool ignore = true)
+        public static void IgnoreLayerCollision(int layer1, int layer2)
         {
-            if (ignore)
-            {
-                _ignored.Add(LayerPair(layer1, layer2));
-            }
-            else
-            {
-                _ignored.Remove(LayerPair(layer1, layer2));
-            }
+            _ignored.Add(LayerPair(layer1, layer2));
         }
 
         private static (int, int) LayerPair(int layer1, int layer2) => (Math.Min(layer1, layer2), Math.Max(layer1, layer2));
