@@ -173,6 +173,13 @@ public static class Scenes
         Add<CameraController>(camera, ("_target", playerBody), ("_dragon", dragon.transform), ("_otherScaler", sky.transform));
     }
 
+    /// <summary>The loose resources and the barriers that the generator laid out.</summary>
+    public static IEnumerable<Component> Obstacles()
+    {
+        return UnityEngine.Object.FindObjectsOfType<Resource>().Where(r => !Get<bool>(r, "_isBlueprint")).Cast<Component>()
+            .Concat(UnityEngine.Object.FindObjectsOfType<Barrier>());
+    }
+
     /// <summary>What the screen would show.</summary>
     public static string Status()
     {
@@ -186,8 +193,7 @@ public static class Scenes
         var body = player.GetComponent<Rigidbody2D>();
         var camera = Camera.main;
         var halfWidth = camera.orthographicSize * camera.aspect;
-        var inView = UnityEngine.Object.FindObjectsOfType<Resource>().Where(r => !Get<bool>(r, "_isBlueprint")).Cast<Component>()
-            .Concat(UnityEngine.Object.FindObjectsOfType<Barrier>())
+        var inView = Obstacles()
             .Where(o => Mathf.Abs(o.transform.position.x - camera.transform.position.x) <= halfWidth)
             .Select(o => $"{o.name}@{o.transform.position.x:F1}");
         string Shown(GameObject o) => o.activeInHierarchy ? "shown" : "hidden";

@@ -47,7 +47,7 @@ public class GameTests
     private static Resource Held => Scenes.Get<Resource>(Player, "_holding");
     private static string Animation(Component c) => c.GetComponent<SkeletonAnimation>().AnimationState.GetCurrent(0)?.Name;
     private static List<string> Sounds(Component c) => c.GetComponent<AudioSource>().Played.Select(p => p.name).Where(n => !n.StartsWith("step")).ToList();
-    private static Resource[] Loose => UnityEngine.Object.FindObjectsOfType<Resource>().Where(r => !Scenes.Get<bool>(r, "_isBlueprint")).ToArray();
+    private static Resource[] Loose => Scenes.Obstacles().OfType<Resource>().ToArray();
 
     private static void Level()
     {
@@ -118,8 +118,7 @@ public class GameTests
         {
             Assert.Equal(10f - i, tiles[i].transform.position.x, 3);
         }
-        var obstacles = Loose.Cast<Component>().Concat(UnityEngine.Object.FindObjectsOfType<Barrier>())
-            .OrderByDescending(o => o.transform.position.x).ToList();
+        var obstacles = Scenes.Obstacles().OrderByDescending(o => o.transform.position.x).ToList();
         var xs = obstacles.Select(o => o.transform.position.x).ToList();
         Assert.InRange(xs[0], -11f, -6f);
         Assert.All(xs.Zip(xs.Skip(1), (a, b) => a - b), gap => Assert.InRange(gap, 3f, 8f));
@@ -417,7 +416,7 @@ public class GameTests
         Level();
         var camera = Camera.main;
         var controller = camera.GetComponent<CameraController>();
-        foreach (var obstacle in Loose.Cast<Component>().Concat(UnityEngine.Object.FindObjectsOfType<Barrier>()))
+        foreach (var obstacle in Scenes.Obstacles().ToList())
         {
             obstacle.gameObject.SetActive(false);
         }
