@@ -242,7 +242,7 @@ public class Player : MonoBehaviour {
             // Air steering applies only while horizontal speed is within
             // ±_maximumControllableAirSpeed, so a running take-off keeps its momentum.
             if (Math.Abs(_rigidbody.velocity.x) <= _maximumControllableAirSpeed) { 
-                SetHorizontalSpeed(_maximumControllableAirSpeed * Mathf.Sign(direction));
+                SetHorizontalSpeed(_maximumControllableAirSpeed * Math.Sign(direction));
             }
 
             yield return new WaitForFixedUpdate();
@@ -272,8 +272,8 @@ public class Player : MonoBehaviour {
         _fast = false;
         _animation.Skeleton.FlipX = direction < 0;
         ChangeAnimation("run");
-        // Coming back from Running skips the first _walkingSmoothing seconds of the ramp.
-        float walkingTime = skipAccelerate ? _walkingSmoothing : 0;
+        // Coming back from Running skips the smooth start, the first _walkingSmoothing of the ramp.
+        float walkingTime = skipAccelerate ? _walkingSmoothing * _walkingTimeLimit : 0;
 
         while (walkingTime < _walkingTimeLimit) {
 
@@ -294,9 +294,9 @@ public class Player : MonoBehaviour {
                     walkingTime += Time.fixedDeltaTime;
                 }
                 else {
-                    // Releasing input caps walkingTime at _walkingSmoothing, then drains it at 2
-                    // per second, so with defaults the walk stops after about 0.05s.
-                    walkingTime = Mathf.Min(walkingTime, _walkingSmoothing);
+                    // Releasing input caps walkingTime at the end of the smooth start, then drains
+                    // it at 2 per second, so with defaults the walk stops after about 0.1s.
+                    walkingTime = Mathf.Min(walkingTime, _walkingSmoothing * _walkingTimeLimit);
                     walkingTime += _walkingDeceleration * Time.fixedDeltaTime;
 
                     if (walkingTime < 0) {

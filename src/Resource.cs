@@ -92,7 +92,10 @@ public class Resource : MonoBehaviour {
             _renderer.sortingOrder = 1;
             Debug.Log(_renderer);
             _renderer.sprite = _backupSprite;
-            Start();
+            if (_isBlueprint)
+            {
+                Start();
+            }
         }
     }
 

@@ -148,8 +148,11 @@ public class GameTests
         Assert.True(running > 3);
         Run(5);
         Assert.InRange(Body.velocity.x, 3f, running - 0.05f);
-        RunUntil(() => Body.velocity.x == 0, 60);
-        Assert.Equal("idle", Animation(Player));
+        // At running speed the coast walks on from full walking speed and slows to a stop.
+        RunUntil(() => Body.velocity.x < 3, 60);
+        Assert.InRange(Body.velocity.x, 1.1f, 1.5f);
+        RunUntil(() => Animation(Player) == "idle", 60);
+        Assert.Equal(0f, Body.velocity.x);
 
         Run(110, "left");
         running = Body.velocity.x;
@@ -187,9 +190,10 @@ public class GameTests
         Assert.Equal(0.5f, Body.position.y, 3);
         var high = Peak(40);
         Assert.True(high > low + 0.2f);
-        // In the air a standing jump steers at the controllable air speed.
+        // In the air a standing jump keeps still without input and steers at the controllable air speed.
         Run(20);
         Run(2, "up");
+        Assert.Equal(0f, Body.velocity.x);
         Run(3, "left", "up");
         Assert.Equal(-0.1f, Body.velocity.x, 3);
     }
@@ -206,7 +210,7 @@ public class GameTests
         Run(1, "left");
         Assert.True(Body.velocity.x < 0);
         Run(60, "left");
-        Run(3);
+        Run(6);
         Assert.Equal(0f, Body.velocity.x);
         // Skidding, the run's direction again resumes the run at the skid's speed, and a jump keeps it.
         Run(120, "right");
@@ -242,7 +246,9 @@ public class GameTests
 
         Level();
         var tree = Loose.First(r => r.name == "tree");
+        var scale = tree.transform.localScale;
         Swing(tree, "useAxe", "chop");
+        Assert.Equal(scale, tree.transform.localScale);
         // The tree follows the arm and flips with the player.
         var anchor = Scenes.Get<Transform>(Player, "_pickupAnchor");
         Assert.Same(anchor, tree.transform.parent);
